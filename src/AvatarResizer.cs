@@ -229,6 +229,7 @@ namespace TimelineScaleFix
                 {
                     MelonLogger.Error($"Resize failed: {e}");
                     _retryAt = Time.realtimeSinceStartup + 2f;
+                    _applyPending = true;
                 }
                 finally
                 {
