@@ -90,9 +90,15 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 lossyScale => parent
-            ? new Vector3(parent.lossyScale.x * localScale.x, parent.lossyScale.y * localScale.y, parent.lossyScale.z * localScale.z)
-            : localScale;
+        public Vector3 lossyScale
+        {
+            get
+            {
+                if (!parent) return localScale;
+                var p = parent.lossyScale;
+                return new Vector3(p.x * localScale.x, p.y * localScale.y, p.z * localScale.z);
+            }
+        }
     }
 
     public class SkinnedMeshRenderer : Component
