@@ -35,6 +35,7 @@ public class Game
     }
 
     public static Page ResizerPage => (Page)Page.Root.Elements["Timeline Resizer"];
+    public static float Slider => ((FloatElement)ResizerPage.Elements["Avatar Scale"]).Value;
 
     private static AvatarCrate AddCrate(string id)
     {
@@ -145,7 +146,7 @@ public class Game
             + $" cord {F(cord.transform.localScale.x)}"
             + $" mags {string.Join(" ", mags.Select(m => F(m.transform.localScale.x)))}"
             + $" hair {(Rig.avatar.hairMeshes.All(h => h.enabled) ? "shown" : "hidden")}"
-            + $" slider {F(((FloatElement)ResizerPage.Elements["Avatar Scale"]).Value)}";
+            + $" slider {F(Slider)}";
     }
 
     public static bool TryParse(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);

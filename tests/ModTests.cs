@@ -1,5 +1,4 @@
 using System.Linq;
-using BoneLib.BoneMenu;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -23,7 +22,6 @@ public class ModTests
         Game.Wait(0.6f);
     }
 
-    private static float Slider => ((FloatElement)Game.ResizerPage.Elements["Avatar Scale"]).Value;
     private static float AvatarScale => Game.Rig.avatar.transform.lossyScale.x;
 
     private static float[] Gear() => Game.Rig.inventory.bodySlots.Select(s => s.transform.localScale.x)
@@ -64,7 +62,7 @@ public class ModTests
         Game.Menu("Resizer Enabled");
         Game.Wait(0.1f);
         Assert.Equal(1f, AvatarScale);
-        Assert.Equal(1.5f, Slider);
+        Assert.Equal(1.5f, Game.Slider);
     }
 
     [Theory]
@@ -79,7 +77,7 @@ public class ModTests
         Game.Wait(0.1f);
         Assert.NotSame(scaled, Game.Rig.avatar);
         Assert.Equal(1f, AvatarScale);
-        Assert.Equal(1f, Slider);
+        Assert.Equal(1f, Game.Slider);
         Assert.All(Gear(), s => Assert.Equal(1f, s));
     }
 
@@ -88,7 +86,7 @@ public class ModTests
     {
         Resize("1.5");
         Game.Level();
-        Assert.Equal(1f, Slider);
+        Assert.Equal(1f, Game.Slider);
         var avatar = Game.Rig.avatar;
         Game.Menu("Apply");
         Game.Wait(0.1f);
@@ -102,13 +100,13 @@ public class ModTests
         // Within half a second of the mod's own swap: taken for its own.
         Game.Switch();
         Game.Wait(0.3f);
-        Assert.Equal(1.5f, Slider);
+        Assert.Equal(1.5f, Game.Slider);
         Assert.All(Gear(), s => Assert.Equal(1.5f, s));
 
         Game.Wait(0.3f);
         Game.Switch();
         Assert.Equal(1f, AvatarScale);
-        Assert.Equal(1f, Slider);
+        Assert.Equal(1f, Game.Slider);
         Game.Wait(0.2f);
         Assert.All(Gear(), s => Assert.Equal(1.5f, s));
         Game.Wait(0.1f);
