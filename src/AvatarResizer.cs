@@ -74,10 +74,11 @@ namespace TimelineScaleFix
         private static void EmergencyReset()
         {
             _scale = 1f;
-            // Forces a reload at 1.0 even if the applied scale already reads 1.0, and cancels any
-            // pending apply.
+            // Forces a reload at 1.0 even if the applied scale already reads 1.0, at once, and
+            // cancels any pending apply.
             _forceJump = true;
             _applyPending = false;
+            _retryAt = 0f;
             if (_slider != null) _slider.Value = 1.0f;
             MelonLogger.Msg("Resizer: reset requested");
         }
@@ -156,10 +157,10 @@ namespace TimelineScaleFix
             }
 
             // Emergency reset has priority over a pending apply and retries each frame until a
-            // load starts.
+            // load starts, once a failed load's retry time has passed.
             if (_forceJump)
             {
-                if (ScaleTo(1.0f)) _forceJump = false;
+                if (Time.realtimeSinceStartup >= _retryAt && ScaleTo(1.0f)) _forceJump = false;
                 return;
             }
             if (!_applyPending) return;
@@ -190,6 +191,8 @@ namespace TimelineScaleFix
             var crate = AssetWarehouse.Instance._crateRegistry[crateRef].TryCast<AvatarCrate>();
             if (crate == null) return false;
 
+            // Tick clears the flag that started this load; a failed load sets it again.
+            var forced = _forceJump;
             _loading = true;
             _loadStarted = Time.realtimeSinceStartup;
             crate.LoadAsset((Il2CppSystem.Action<GameObject>)(System.Action<GameObject>)(obj =>
@@ -200,7 +203,7 @@ namespace TimelineScaleFix
                 try
                 {
                     var rm = Player.RigManager;
-                    if (rm == null) return;
+                    if (rm == null) { if (forced) _forceJump = true; else _applyPending = true; return; }
 
                     var newAvatarObj = UnityEngine.Object.Instantiate(obj);
                     newAvatarObj.transform.localScale = new Vector3(s, s, s);
@@ -229,7 +232,7 @@ namespace TimelineScaleFix
                 {
                     MelonLogger.Error($"Resize failed: {e}");
                     _retryAt = Time.realtimeSinceStartup + 2f;
-                    _applyPending = true;
+                    if (forced) _forceJump = true; else _applyPending = true;
                 }
                 finally
                 {

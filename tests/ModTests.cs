@@ -1,4 +1,5 @@
 using System.Linq;
+using BoneLib;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -207,6 +208,27 @@ public class ModTests
         Assert.Equal(1f, AvatarScale);
         Game.Wait(0.2f);
         Assert.Equal(1.5f, AvatarScale);
+
+        // A failed reset is retried as a reset, though the applied scale reads 1.
+        Game.Level();
+        Game.Wait(0.6f);
+        var avatar = Game.Rig.avatar;
+        Game.Rig._avatarCrate = broken;
+        Game.Menu("Reset to 1.0 (F12)");
+        Game.Wait(0.1f);
+        Game.Rig._avatarCrate = good;
+        Game.Wait(2f);
+        Assert.NotSame(avatar, Game.Rig.avatar);
+
+        // A load that finds the rig gone is retried once the rig is back.
+        Game.Menu("Avatar Scale 2");
+        Game.Menu("Apply");
+        Game.Wait(1 / 60f);
+        Player.RigManager = null;
+        Game.Wait(0.1f);
+        Player.RigManager = Game.Rig;
+        Game.Wait(0.1f);
+        Assert.Equal(2f, AvatarScale);
     }
 
     [Fact]
