@@ -74,8 +74,8 @@ namespace TimelineScaleFix
         private static void EmergencyReset()
         {
             _scale = 1f;
-            // Forces a reload at 1.0 even if the applied scale already reads 1.0, at once, and
-            // cancels any pending apply.
+            // Forces a reload at 1.0 even if the applied scale already reads 1.0, and cancels any
+            // pending apply and any wait for a failed load's retry.
             _forceJump = true;
             _applyPending = false;
             _retryAt = 0f;
