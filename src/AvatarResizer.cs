@@ -25,7 +25,7 @@ namespace TimelineScaleFix
         /// </summary>
         private static float _lastOwnSwap = -10f;
         private static bool _applyPending;
-        private static bool _forceJump;
+        private static bool _forceReset;
         private static float _retryAt;
         private static float _bodyResetAt;
         private static bool _applying;
@@ -64,7 +64,7 @@ namespace TimelineScaleFix
         {
             _scale = 1f;
             _applied = 1f;
-            _forceJump = false;
+            _forceReset = false;
             _applyPending = false;
             // Delayed a quarter second so the rig and inventory exist before gear is rescaled.
             _bodyResetAt = Time.realtimeSinceStartup + 0.25f;
@@ -76,7 +76,7 @@ namespace TimelineScaleFix
             _scale = 1f;
             // Forces a reload at 1.0 even if the applied scale already reads 1.0, and cancels any
             // pending apply and any wait for a failed load's retry.
-            _forceJump = true;
+            _forceReset = true;
             _applyPending = false;
             _retryAt = 0f;
             if (_slider != null) _slider.Value = 1.0f;
@@ -158,9 +158,9 @@ namespace TimelineScaleFix
 
             // Emergency reset has priority over a pending apply and retries each frame until a
             // load starts, once a failed load's retry time has passed.
-            if (_forceJump)
+            if (_forceReset)
             {
-                if (Time.realtimeSinceStartup >= _retryAt && ScaleTo(1.0f)) _forceJump = false;
+                if (Time.realtimeSinceStartup >= _retryAt && ScaleTo(1.0f)) _forceReset = false;
                 return;
             }
             if (!_applyPending) return;
@@ -192,7 +192,7 @@ namespace TimelineScaleFix
             if (crate == null) return false;
 
             // Tick clears the flag that started this load; a failed load sets it again.
-            var forced = _forceJump;
+            var forced = _forceReset;
             _loading = true;
             _loadStarted = Time.realtimeSinceStartup;
             crate.LoadAsset((Il2CppSystem.Action<GameObject>)(System.Action<GameObject>)(obj =>
@@ -203,7 +203,7 @@ namespace TimelineScaleFix
                 try
                 {
                     var rm = Player.RigManager;
-                    if (rm == null) { if (forced) _forceJump = true; else _applyPending = true; return; }
+                    if (rm == null) { if (forced) _forceReset = true; else _applyPending = true; return; }
 
                     var newAvatarObj = UnityEngine.Object.Instantiate(obj);
                     newAvatarObj.transform.localScale = new Vector3(s, s, s);
@@ -232,7 +232,7 @@ namespace TimelineScaleFix
                 {
                     MelonLogger.Error($"Resize failed: {e}");
                     _retryAt = Time.realtimeSinceStartup + 2f;
-                    if (forced) _forceJump = true; else _applyPending = true;
+                    if (forced) _forceReset = true; else _applyPending = true;
                 }
                 finally
                 {
