@@ -116,12 +116,8 @@ namespace TimelineScaleFix
                     var receiver = slot.GetComponentInChildren<InventoryAmmoReceiver>();
                     // Skips only this slot's magazines; the loop goes on to the remaining slots.
                     if (receiver == null) continue;
-                    var mags = receiver._magazineArts.GetEnumerator();
-                    while (mags.MoveNext())
-                    {
-                        var mag = mags.Current;
+                    foreach (var mag in receiver._magazineArts)
                         mag.transform.localScale = new Vector3(s, s, s);
-                    }
                 }
             }
         }
