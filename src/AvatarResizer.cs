@@ -152,15 +152,16 @@ namespace TimelineScaleFix
                 }
             }
 
+            // A failed load holds back both a reset and an apply until its retry time.
+            if (Time.realtimeSinceStartup < _retryAt) return;
             // Emergency reset has priority over a pending apply and retries each frame until a
-            // load starts, once a failed load's retry time has passed.
+            // load starts.
             if (_forceReset)
             {
-                if (Time.realtimeSinceStartup >= _retryAt && ScaleTo(1.0f)) _forceReset = false;
+                if (ScaleTo(1.0f)) _forceReset = false;
                 return;
             }
             if (!_applyPending) return;
-            if (Time.realtimeSinceStartup < _retryAt) return;
             // Disabling the resizer makes the target 1.0, which is why the toggle sets a pending
             // apply.
             var target = Enabled ? _scale : 1.0f;
